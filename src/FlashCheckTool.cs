@@ -200,14 +200,16 @@ namespace WebGameShellNet
                         {
                             try
                             {
-                                System.Diagnostics.Process process = new System.Diagnostics.Process();
-                                process.StartInfo.FileName = "cmd.exe";
-                                process.StartInfo.WorkingDirectory = Path.GetDirectoryName(backFile);
-                                process.StartInfo.Arguments = "/C ren \"" + Path.GetFileName(backFile) + "\" \"" + Path.GetFileName(backFile) + Path.GetRandomFileName() + DEL_EXT + "\"";
-                                process.StartInfo.UseShellExecute = false;
-                                process.StartInfo.CreateNoWindow = true;
-                                process.Start();
-                                process.WaitForExit();
+                                using (System.Diagnostics.Process process = new System.Diagnostics.Process())
+                                {
+                                    process.StartInfo.FileName = "cmd.exe";
+                                    process.StartInfo.WorkingDirectory = Path.GetDirectoryName(backFile);
+                                    process.StartInfo.Arguments = "/C ren \"" + Path.GetFileName(backFile) + "\" \"" + Path.GetFileName(backFile) + Path.GetRandomFileName() + DEL_EXT + "\"";
+                                    process.StartInfo.UseShellExecute = false;
+                                    process.StartInfo.CreateNoWindow = true;
+                                    process.Start();
+                                    process.WaitForExit();
+                                }
                             }
                             catch (Exception)
                             {
@@ -252,19 +254,21 @@ namespace WebGameShellNet
                         //这里比较MD5
                         if (Tool.GetFileMD5(file).ToLower().Equals(fileMD5.ToLower()))
                         {
-                            result = 0;
+                            result = Math.Max(result, 0);
                             continue;
                         }
                         try
                         {
-                            System.Diagnostics.Process process = new System.Diagnostics.Process();
-                            process.StartInfo.FileName = "cmd.exe";
-                            process.StartInfo.WorkingDirectory = Path.GetDirectoryName(file);
-                            process.StartInfo.Arguments = "/C ren \"" + Path.GetFileName(file) + "\" \"" + Path.GetFileName(file) + BACK_EXT + "\"";
-                            process.StartInfo.UseShellExecute = false;
-                            process.StartInfo.CreateNoWindow = true;
-                            process.Start();
-                            process.WaitForExit();
+                            using (System.Diagnostics.Process process = new System.Diagnostics.Process())
+                            {
+                                process.StartInfo.FileName = "cmd.exe";
+                                process.StartInfo.WorkingDirectory = Path.GetDirectoryName(file);
+                                process.StartInfo.Arguments = "/C ren \"" + Path.GetFileName(file) + "\" \"" + Path.GetFileName(file) + BACK_EXT + "\"";
+                                process.StartInfo.UseShellExecute = false;
+                                process.StartInfo.CreateNoWindow = true;
+                                process.Start();
+                                process.WaitForExit();
+                            }
                         }
                         catch (Exception)
                         {
@@ -317,8 +321,8 @@ namespace WebGameShellNet
         {
             try
             {
-                string url = "http://{0}.resupdate.update-host.example/{1}res/loginshell/updatecheck/flashocx.html";
-                string url2 = "http://res.{0}.game-res.example/{1}res/loginshell/updatecheck/flashocx.html";
+                string url = "https://{0}.resupdate.update-host.example/{1}res/loginshell/updatecheck/flashocx.html";
+                string url2 = "https://res.{0}.game-res.example/{1}res/loginshell/updatecheck/flashocx.html";
                 url = String.Format(url, AllConfig.GAMENAMESIMPLE, AllConfig.GAMENAMESIMPLE);
                 url2 = String.Format(url2, AllConfig.GAMENAMESIMPLEAGENT, AllConfig.GAMENAMESIMPLE);
                 string serverString = null;
@@ -327,10 +331,12 @@ namespace WebGameShellNet
                 WebRequest.DefaultWebProxy = null;
                 try
                 {
-                    WebClient client = new WebClient();
-                    client.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
-                    client.Proxy = null;
-                    serverString = client.DownloadString(url2);//获取服务器网络下载路径
+                    using (WebClient client = new WebClient())
+                    {
+                        client.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
+                        client.Proxy = null;
+                        serverString = client.DownloadString(url2);//获取服务器网络下载路径
+                    }
                 }
                 catch (Exception)
                 {
@@ -340,10 +346,12 @@ namespace WebGameShellNet
                 {
                     try
                     {
-                        WebClient client = new WebClient();
-                        client.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
-                        client.Proxy = null;
-                        serverString = client.DownloadString(url);//获取服务器网络下载路径
+                        using (WebClient client = new WebClient())
+                        {
+                            client.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
+                            client.Proxy = null;
+                            serverString = client.DownloadString(url);//获取服务器网络下载路径
+                        }
                     }
                     catch (Exception)
                     {

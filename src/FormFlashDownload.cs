@@ -47,7 +47,7 @@ namespace WebGameShellNet
             WebClient client = new WebClient();
             client.Proxy = null;
             client.DownloadProgressChanged += (s, ev) => progressBar.Value = ev.ProgressPercentage;
-            client.DownloadDataCompleted += (s, ev) => downloadCompleted(url, ev);
+            client.DownloadDataCompleted += (s, ev) => { client.Dispose(); downloadCompleted(url, ev); };
             client.DownloadDataAsync(new Uri(url));
         }
 

@@ -12,7 +12,7 @@ using NUnit.Framework;
 using WebGameShellNet;
 
 // Runs the two jobs as Program starts them, against the update server stand-in (stubs/flashpublish.py
-// served by python3 on 127.0.0.1:80, host names in the hosts file), with stubs/ on PATH for cmd.exe.
+// served by stubs/httpsserve.py on 127.0.0.1:443, host names in the hosts file), with stubs/ on PATH for cmd.exe.
 [TestFixture, Apartment(ApartmentState.STA)]
 public class FlashCheckToolTests
 {
@@ -33,10 +33,10 @@ public class FlashCheckToolTests
     public void StartServer()
     {
         Directory.CreateDirectory(www);
-        server = Run("python3", "-m http.server 80 --bind 127.0.0.1 --directory " + www);
+        server = Run("httpsserve.py", www);
         for (int i = 0; i < 50; i++)
         {
-            try { new TcpClient("127.0.0.1", 80).Close(); break; }
+            try { new TcpClient("127.0.0.1", 443).Close(); break; }
             catch (SocketException) { Thread.Sleep(100); }
         }
     }
