@@ -72,24 +72,24 @@ namespace WebGameShellNet
                 byte[] fileRawData = Zlib.decompressZlibData(File.ReadAllBytes(dataFilePath));
                 byte[] fileData32 = null;
                 byte[] fileData64 = null;
-                MemoryStream memsteam = null;
+                MemoryStream memStream = null;
                 try
                 {
-                    memsteam = new MemoryStream(fileRawData);
+                    memStream = new MemoryStream(fileRawData);
                     byte[] bytes = new byte[4];
-                    memsteam.Read(bytes, 0, 4);
+                    memStream.Read(bytes, 0, 4);
                     int length = System.BitConverter.ToInt32(bytes, 0);
                     fileData32 = new byte[length];
-                    if (memsteam.Read(fileData32, 0, length) != length)
+                    if (memStream.Read(fileData32, 0, length) != length)
                     {
                         MessageBox.Show("下载文件数据长度错误32，优化失败");
                         return;
                     }
                     bytes = new byte[4];
-                    memsteam.Read(bytes, 0, 4);
+                    memStream.Read(bytes, 0, 4);
                     length = System.BitConverter.ToInt32(bytes, 0);
                     fileData64 = new byte[length];
-                    if (memsteam.Read(fileData64, 0, length) != length)
+                    if (memStream.Read(fileData64, 0, length) != length)
                     {
                         MessageBox.Show("下载文件数据长度错误64，优化失败");
                         return;
@@ -109,10 +109,10 @@ namespace WebGameShellNet
                 }
                 finally
                 {
-                    if (memsteam != null)
+                    if (memStream != null)
                     {
-                        memsteam.Close();
-                        memsteam = null;
+                        memStream.Close();
+                        memStream = null;
                     }
                 }
                 int retFix = 0;
