@@ -115,18 +115,16 @@ namespace WebGameShellNet
                         memStream = null;
                     }
                 }
-                int retFix = 0;
-                int retBack = 0;
                 //System32
-                retFix = FixDir(Path.Combine(
+                int retFix = FixDir(Path.Combine(
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "Macromed"), "Flash"),
                     fileData32, fileData64);
-                if (retFix == 0 && retBack == 0)
+                if (retFix == 0)
                 {
                     MessageBox.Show("已经优化，无需再进行优化");
                     return;
                 }
-                if (retFix == 1 || retBack == 1)
+                if (retFix == 1)
                 {
                     if (MessageBox.Show("优化成功，重启程序后即可生效！是否立即重启？", "询问", MessageBoxButtons.YesNo) == DialogResult.Yes)
                     {
@@ -152,17 +150,15 @@ namespace WebGameShellNet
             PROCESSING = true;
             try
             {
-                int retBack = 0;
-                int retFix = 0;
                 //System32
-                retBack = BackDir(Path.Combine(
+                int retBack = BackDir(Path.Combine(
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "Macromed"), "Flash"));
-                if (retBack == 0 && retFix == 0)
+                if (retBack == 0)
                 {
                     MessageBox.Show("当前无需还原");
                     return;
                 }
-                if (retBack == 1 || retFix == 1)
+                if (retBack == 1)
                 {
                     MessageBox.Show("已成功还原！");
                     return;
