@@ -222,7 +222,7 @@ namespace WebGameShellNet
             }
             return result;
         }
-        //备份还原Flash
+        //备份并修复Flash
         static private int FixDir(String dir, byte[] fileData32, byte[] fileData64)
         {
             int result = -1;
